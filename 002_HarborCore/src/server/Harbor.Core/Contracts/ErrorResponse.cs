@@ -1,0 +1,3 @@
+namespace Harbor.Core;
+
+public sealed record ErrorResponse(string Error);
