@@ -59,6 +59,13 @@ public sealed record Manifest
     public required IReadOnlyList<ManifestFile> Files { get; init; }
 }
 
+/// <summary>One file of a manifest: Path relative with '/' separators, Sha256 the lowercase hex of the whole file;
+/// its chunks, in order, make up the file.</summary>
+public sealed record ManifestFile(string Path, long Size, string Sha256, IReadOnlyList<ChunkRef> Chunks);
+
+/// <summary>A content-addressed piece of a file: Id is the lowercase hex SHA-256 of its bytes.</summary>
+public sealed record ChunkRef(string Id, long Size);
+
 /// <summary>An envelope: Payload is base64 of the UTF-8 manifest JSON, Signature base64 of its DER signature.
 /// Do not re-serialize Payload to verify.</summary>
 public sealed record SignedEnvelope(string KeyId, string Payload, string Signature);

@@ -32,3 +32,6 @@ public sealed record SetChannelRequest(long BuildId);
 
 /// <summary>Record playtime seconds for a game.</summary>
 public sealed record PlaytimeRequest(long Seconds);
+
+/// <summary>Sent on the api/events stream after "event: build" when a channel gets a new build.</summary>
+public sealed record BuildEvent(string GameId, string Channel, BuildSummary Build);
