@@ -73,12 +73,14 @@ public sealed class ServerFixture : IAsyncLifetime
         return library;
     }
 
-    public static async Task WaitUntil(Func<bool> condition, int seconds = 15)
+    public static Task WaitUntil(Func<bool> condition) => WaitUntil(() => Task.FromResult(condition()));
+
+    public static async Task WaitUntil(Func<Task<bool>> condition)
     {
-        for (var waited = 0; !condition(); waited += 50)
+        for (var waited = 0; !await condition(); waited += 100)
         {
-            Assert.True(waited < seconds * 1000, "timed out");
-            await Task.Delay(50);
+            Assert.True(waited < 15_000, "timed out");
+            await Task.Delay(100);
         }
     }
 

@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -6,12 +8,14 @@ using Harbor.Core;
 namespace Harbor.Client.Core;
 
 /// <summary>
-/// 클라이언트의 모든 작업(접속 파일, 로그인, 라이브러리 목록, 서버 이벤트)을 묶는다.
+/// 클라이언트의 모든 작업(접속 파일, 로그인, 라이브러리 목록, 서버 이벤트, 설치와 실행)을 묶는다.
 /// 이벤트는 어느 스레드에서든 올라올 수 있다.
 /// </summary>
 public sealed class LibraryService : IDisposable
 {
     private readonly Dictionary<string, GameEntry> _entries = new();
+    private readonly SemaphoreSlim _installGate = new(1, 1);
+    private readonly ConcurrentDictionary<string, CancellationTokenSource> _work = new();
     private HarborApi? _api;
     private CancellationTokenSource? _events;
 
@@ -167,6 +171,9 @@ public sealed class LibraryService : IDisposable
         }
         RefreshStatuses();
         SetOnline(true);
+        if (Settings.AutoUpdate)
+            foreach (var entry in Games.Where(e => e.Status == GameStatus.UpdateAvailable))
+                _ = InstallOrUpdateAsync(entry.Id);
     }
 
     private void LoadInstalledGames()
@@ -185,7 +192,7 @@ public sealed class LibraryService : IDisposable
 
     private void RefreshStatuses()
     {
-        foreach (var entry in Games) entry.Refresh(InstallDir(entry.Id), entry.Activity);
+        foreach (var entry in Games) entry.Refresh(InstallDir(entry.Id));
         GamesChanged?.Invoke();
     }
 
@@ -195,6 +202,156 @@ public sealed class LibraryService : IDisposable
         Online = online;
         OnlineChanged?.Invoke();
         if (!online) Notice?.Invoke("서버에 연결할 수 없습니다. 오프라인 모드로 전환합니다.");
+    }
+
+    // ---- 게임 작업 ----
+
+    public async Task<bool> InstallOrUpdateAsync(string id) =>
+        Find(id) is { } entry && await RunAsync(entry, async (progress, ct) =>
+        {
+            var envelope = await Api.ManifestAsync(id, ApiLimits.DefaultChannel, ct);
+            var result = await NewInstaller().UpdateAsync(InstallDir(id), id, envelope, Settings.TrustedKeys, progress, ct: ct);
+            Announce(entry, $"{entry.Info.Title} {result.Version} 설치를 마쳤습니다.");
+        });
+
+    public void Cancel(string id)
+    {
+        if (_work.TryGetValue(id, out var cts)) cts.Cancel();
+    }
+
+    /// <summary>모든 파일을 다시 해시하고, 어긋난 파일은 설치된 매니페스트대로 다시 받아 고친다.</summary>
+    public async Task VerifyAsync(string id)
+    {
+        if (Find(id) is not { } entry) return;
+        await RunAsync(entry, async (progress, ct) =>
+        {
+            var dir = InstallDir(id);
+            var bad = await Installer.VerifyAsync(dir, progress, ct);
+            if (bad.Count == 0)
+            {
+                Announce(entry, $"{entry.Info.Title}: 모든 파일이 정상입니다.");
+                return;
+            }
+            await NewInstaller().UpdateAsync(dir, id, Installer.LoadState(dir)!.Envelope, Settings.TrustedKeys, progress, bad.ToHashSet(), ct);
+            Announce(entry, $"{entry.Info.Title}: 손상된 파일 {bad.Count}개를 복구했습니다.");
+        });
+    }
+
+    public async Task PlayAsync(string id)
+    {
+        if (Find(id) is not { } entry) return;
+        if ((entry.Status == GameStatus.Paused || entry.Status == GameStatus.UpdateAvailable && Online) &&
+            !await InstallOrUpdateAsync(id))
+            return;
+
+        var dir = InstallDir(id);
+        Process process;
+        try { process = GameLauncher.Launch(dir); }
+        catch (Exception ex)
+        {
+            Fail(entry, ex);
+            return;
+        }
+        entry.Message = null;
+        entry.Refresh(dir, GameStatus.Running);
+        var started = DateTime.UtcNow;
+        using (process) await process.WaitForExitAsync();
+        entry.Refresh(dir, null);
+
+        var seconds = Math.Min((long)(DateTime.UtcNow - started).TotalSeconds, ApiLimits.MaxPlaytimeSeconds);
+        if (seconds > 0) await ReportPlaytimeAsync(id, seconds);
+        await RefreshAsync();
+    }
+
+    private async Task ReportPlaytimeAsync(string id, long seconds)
+    {
+        try { await Api.ReportPlaytimeAsync(id, seconds); }
+        catch (Exception ex)
+        {
+            ClientLog.Write($"플레이 시간을 보내지 못해 다음 시작 때 보냅니다 ({id}, {seconds}초): {ex.Message}");
+            if (ex is ApiException api) EndSessionOn401(api);
+            lock (Settings)
+            {
+                Settings.PendingPlaytime[id] = Settings.PendingPlaytime.GetValueOrDefault(id) + seconds;
+                Settings.Save();
+            }
+        }
+    }
+
+    /// <summary>Harbor 설치 폴더가 아니면 Installer가 거부하고, 그 오류는 호출자에게 간다.</summary>
+    public void Uninstall(string id)
+    {
+        var dir = InstallDir(id);
+        Installer.Uninstall(dir);
+        if (Find(id) is not { } entry) return;
+        entry.Message = null;
+        entry.Refresh(dir, null);
+        if (Online) return;
+        lock (_entries) _entries.Remove(id);
+        GamesChanged?.Invoke();
+    }
+
+    /// <summary>
+    /// 설치와 검증은 한 번에 하나씩 돌고, 나머지는 Queued로 기다린다. 취소되면 디스크의 상태(받다 만 것이 있으면 Paused)로 돌아간다.
+    /// </summary>
+    private async Task<bool> RunAsync(GameEntry entry, Func<IProgress<InstallProgress>, CancellationToken, Task> work)
+    {
+        var cts = new CancellationTokenSource();
+        if (!_work.TryAdd(entry.Id, cts)) return false;
+        var failed = false;
+        entry.Message = null;
+        entry.Refresh(InstallDir(entry.Id), GameStatus.Queued);
+        try
+        {
+            await _installGate.WaitAsync(cts.Token);
+            try
+            {
+                entry.Refresh(InstallDir(entry.Id), GameStatus.Transferring);
+                await work(new EntryProgress(entry), cts.Token);
+                return true;
+            }
+            finally { _installGate.Release(); }
+        }
+        catch (Exception ex)
+        {
+            if (cts.IsCancellationRequested) return false;
+            Fail(entry, ex);
+            failed = true;
+            return false;
+        }
+        finally
+        {
+            _work.TryRemove(entry.Id, out _);
+            entry.Progress = null;
+            if (!failed) entry.Refresh(InstallDir(entry.Id), null);
+        }
+    }
+
+    private Installer NewInstaller() => new(Api.ChunkAsync, Settings.MaxDownloads);
+
+    private GameEntry? Find(string id)
+    {
+        lock (_entries) return _entries.GetValueOrDefault(id);
+    }
+
+    private void Announce(GameEntry entry, string message)
+    {
+        entry.Message = message;
+        Notice?.Invoke(message);
+    }
+
+    private void Fail(GameEntry entry, Exception ex)
+    {
+        ClientLog.Write($"{entry.Id} 작업 실패: {ex}");
+        if (ex is ApiException api) EndSessionOn401(api);
+        entry.Message = ex.Message;
+        entry.Refresh(InstallDir(entry.Id), GameStatus.Failed);
+    }
+
+    /// <summary>진행 상황을 그 자리에서 항목에 옮긴다. Progress&lt;T&gt;와 달리 나중으로 미루지 않아, 작업이 끝난 뒤에 덮어쓰지 않는다.</summary>
+    private sealed class EntryProgress(GameEntry entry) : IProgress<InstallProgress>
+    {
+        public void Report(InstallProgress value) => entry.Progress = value;
     }
 
     // ---- 서버 이벤트 ----
@@ -261,6 +418,7 @@ public sealed class LibraryService : IDisposable
     public void Dispose()
     {
         StopEvents();
+        foreach (var work in _work.Values) work.Cancel();
         _api?.Dispose();
     }
 }
