@@ -94,13 +94,13 @@ public sealed class GameViewModel : INotifyPropertyChanged
             {
                 InstallPhase.Preparing => "준비 중",
                 InstallPhase.Downloading => "다운로드",
-                InstallPhase.Writing => "파일 쓰는 중",
-                InstallPhase.Verifying => "적용 중",
-                InstallPhase.Repairing => "검증 중",
+                InstallPhase.Assembling => "파일 쓰는 중",
+                InstallPhase.Committing => "적용 중",
+                InstallPhase.Verifying => "검증 중",
                 _ => ""
             };
             if (p.Total <= 0) return phase;
-            if (p.Phase == InstallPhase.Verifying) return phase;
+            if (p.Phase == InstallPhase.Committing) return phase;
             var speed = p.BytesPerSecond > 0 ? $" · {FormatBytes((long)p.BytesPerSecond)}/s" : "";
             return $"{phase}  {FormatBytes(p.Done)} / {FormatBytes(p.Total)}  ({ProgressValue:F0}%){speed}";
         }

@@ -169,9 +169,9 @@ public partial class MainWindow : Window
         var g = Selected;
         if (g == null) return;
 
-        if (g.Entry.InstalledVersion == null && g.Entry.Status is GameStatus.Install or GameStatus.UpdateRequired or GameStatus.Error)
+        if (g.Entry.InstalledVersion == null && g.Entry.Status is GameStatus.NotInstalled or GameStatus.UpdateAvailable or GameStatus.Failed)
             await _library.InstallOrUpdateAsync(g.Entry.Id);
-        else if (g.Entry.Status == GameStatus.UpdateRequired)
+        else if (g.Entry.Status == GameStatus.UpdateAvailable)
             await _library.InstallOrUpdateAsync(g.Entry.Id);
         else
             await _library.PlayAsync(g.Entry.Id);
