@@ -93,9 +93,8 @@ public sealed class LibraryService : IDisposable
             SetOnline(false);
             LoadInstalledGames();
         }
-        catch (ApiException ex) when (ex.Status == HttpStatusCode.Unauthorized)
+        catch (ApiException ex) when (EndSessionOn401(ex))
         {
-            SessionEnded?.Invoke();
             return false;
         }
         StartEvents();
@@ -379,8 +378,8 @@ public sealed class LibraryService : IDisposable
                 await foreach (var e in Api.EventsAsync(ct))
                 {
                     await RefreshAsync();
-                    if (Installer.LoadState(InstallDir(e.GameId)) is not null && !Settings.AutoUpdate)
-                        Notice?.Invoke($"{e.GameId}의 새 버전 {e.Build.Version}이(가) 나왔습니다.");
+                    if (!Settings.AutoUpdate && Find(e.GameId) is { InstalledVersion: not null } entry)
+                        Notice?.Invoke($"{entry.Info.Title}의 새 버전 {e.Build.Version}이(가) 나왔습니다.");
                 }
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
