@@ -1,4 +1,8 @@
+using System.Security.Cryptography.X509Certificates;
 using Harbor.Client.Core;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 
 namespace Harbor.Tests;
 
@@ -99,5 +103,38 @@ public class SessionTests(ServerFixture server)
             Assert.False(library.Online);
         }
         finally { await server.StartAsync(); }
+    }
+
+    [Fact]
+    public async Task A_server_error_neither_ends_the_event_loop_nor_blocks_resuming()
+    {
+        using var library = await server.LoginAsync();
+        await server.StopAsync();
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls(server.Url);
+        builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h =>
+            h.ServerCertificate = X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(server.DataDir, "tls.pfx"), null)));
+        var failing = builder.Build();
+        var eventRequests = 0;
+        failing.Run(ctx =>
+        {
+            if (ctx.Request.Path == "/api/events") Interlocked.Increment(ref eventRequests);
+            ctx.Response.StatusCode = 500;
+            return Task.CompletedTask;
+        });
+        await failing.StartAsync();
+        try
+        {
+            await ServerFixture.WaitUntil(() => eventRequests > 0); // the loop reconnects after its refresh failed
+            using var resumed = new LibraryService(ClientSettings.Load());
+            Assert.True(await resumed.ResumeSessionAsync());
+            Assert.False(resumed.Online);
+        }
+        finally
+        {
+            await failing.StopAsync();
+            await failing.DisposeAsync();
+            await server.StartAsync();
+        }
     }
 }

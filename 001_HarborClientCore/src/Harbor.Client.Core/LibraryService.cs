@@ -76,7 +76,7 @@ public sealed class LibraryService : IDisposable
         await ResumeSessionAsync();
     }
 
-    /// <summary>저장된 토큰으로 세션을 잇는다. 서버에 닿지 않으면 설치된 게임만으로 오프라인 시작한다.</summary>
+    /// <summary>저장된 토큰으로 세션을 잇는다. 서버에 닿지 않거나 서버가 오류로 답하면 설치된 게임만으로 오프라인 시작한다.</summary>
     public async Task<bool> ResumeSessionAsync()
     {
         if (!LoggedIn) return false;
@@ -87,7 +87,7 @@ public sealed class LibraryService : IDisposable
             await SendPendingPlaytimeAsync();
             await RefreshAsync();
         }
-        catch (Exception ex) when (IsOffline(ex))
+        catch (Exception ex) when (IsOffline(ex) || ex is ApiException { Status: not HttpStatusCode.Unauthorized })
         {
             ClientLog.Write("서버에 연결할 수 없어 오프라인으로 시작합니다: " + ex.Message);
             SetOnline(false);
@@ -389,7 +389,8 @@ public sealed class LibraryService : IDisposable
             SetOnline(false);
             try { await Task.Delay(TimeSpan.FromSeconds(3), ct); }
             catch (OperationCanceledException) { return; }
-            await RefreshAsync();
+            try { await RefreshAsync(); }
+            catch (ApiException ex) { ClientLog.Write("라이브러리 목록을 새로 받지 못했습니다: " + ex.Message); }
         }
     }
 

@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         if (g.Entry.InstalledVersion == null && g.Entry.Status is GameStatus.NotInstalled or GameStatus.UpdateAvailable or GameStatus.Failed)
             await _library.InstallOrUpdateAsync(g.Entry.Id);
         else if (g.Entry.Status == GameStatus.UpdateAvailable)
-            await _library.InstallOrUpdateAsync(g.Entry.Id);
+            await _library.PlayAsync(g.Entry.Id);
         else
             await _library.PlayAsync(g.Entry.Id);
     }
@@ -251,7 +251,7 @@ public partial class MainWindow : Window
             CurrentPassword.Clear();
             NewPassword.Clear();
         }
-        catch (Exception ex) when (ex is ApiException or HttpRequestException or InvalidOperationException)
+        catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException or InvalidOperationException)
         {
             SettingsMessage.Text = ex.Message;
         }
