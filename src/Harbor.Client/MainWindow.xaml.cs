@@ -4,6 +4,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Harbor.Client.Core;
+using Harbor.Core;
 using Microsoft.Win32;
 
 namespace Harbor.Client;
@@ -171,8 +172,6 @@ public partial class MainWindow : Window
 
         if (g.Entry.InstalledVersion == null && g.Entry.Status is GameStatus.NotInstalled or GameStatus.UpdateAvailable or GameStatus.Failed)
             await _library.InstallOrUpdateAsync(g.Entry.Id);
-        else if (g.Entry.Status == GameStatus.UpdateAvailable)
-            await _library.PlayAsync(g.Entry.Id);
         else
             await _library.PlayAsync(g.Entry.Id);
     }
@@ -243,7 +242,7 @@ public partial class MainWindow : Window
 
     async void ChangePassword_Click(object sender, RoutedEventArgs e)
     {
-        if (NewPassword.Password.Length < 8) { SettingsMessage.Text = "새 비밀번호는 8자 이상이어야 합니다."; return; }
+        if (NewPassword.Password.Length < ApiLimits.MinPasswordLength) { SettingsMessage.Text = "새 비밀번호는 8자 이상이어야 합니다."; return; }
         try
         {
             await _library.ChangePasswordAsync(CurrentPassword.Password, NewPassword.Password);
