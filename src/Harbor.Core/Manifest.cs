@@ -1,8 +1,9 @@
-namespace Harbor.Core;
-
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+
+namespace Harbor.Core;
 
 /// <summary>The platform's single serialized form for Harbor data: camelCase keys, case-insensitive reads,
 /// no whitespace in compact mode.</summary>
@@ -20,12 +21,12 @@ public static class HarborJson
         => JsonSerializer.Serialize(value, indented ? Indented : Options);
 
     public static T Deserialize<T>(string json) =>
-        (JsonSerializer.Deserialize<T>(json, Options)
-         ?? throw new InvalidDataException($"Empty {typeof(T).Name} JSON."));
+        JsonSerializer.Deserialize<T>(json, Options)
+        ?? throw new InvalidDataException($"Empty {typeof(T).Name} JSON.");
 
     public static T Deserialize<T>(ReadOnlySpan<byte> utf8) =>
-        (JsonSerializer.Deserialize<T>(utf8, Options)
-         ?? throw new InvalidDataException($"Empty {typeof(T).Name} JSON."));
+        JsonSerializer.Deserialize<T>(utf8, Options)
+        ?? throw new InvalidDataException($"Empty {typeof(T).Name} JSON.");
 }
 
 /// <summary>What to run for a game: the executable, its arguments, and its working directory.</summary>
@@ -81,25 +82,25 @@ public static class Signing
 {
     /// <summary>"pub-" + hex(SHA256(SPKI bytes)[0..8]), lowercase, 20 chars.</summary>
     public static string KeyIdOf(ReadOnlySpan<byte> spki)
-        => "pub-" + Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(spki)[..8]);
+        => "pub-" + Convert.ToHexStringLower(SHA256.HashData(spki)[..8]);
 
-    public static TrustedKey PublicKeyOf(System.Security.Cryptography.ECDsa key, string name = "")
+    public static TrustedKey PublicKeyOf(ECDsa key, string name = "")
     {
         var spki = key.ExportSubjectPublicKeyInfo();
         return new TrustedKey(KeyIdOf(spki), Convert.ToBase64String(spki), name);
     }
 
     /// <summary>A P-256 key with private key.</summary>
-    public static System.Security.Cryptography.ECDsa CreateKey()
-        => System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+    public static ECDsa CreateKey()
+        => ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
     /// <summary>Validates, then signs the compact UTF-8 manifest JSON with SHA-256 (DER signature); Payload and Signature are base64 bytes.</summary>
-    public static SignedEnvelope Sign(Manifest manifest, System.Security.Cryptography.ECDsa key)
+    public static SignedEnvelope Sign(Manifest manifest, ECDsa key)
     {
         ManifestValidation.Validate(manifest);
         var json = Encoding.UTF8.GetBytes(HarborJson.Serialize(manifest));
-        var sig = key.SignData(json, System.Security.Cryptography.HashAlgorithmName.SHA256,
-            System.Security.Cryptography.DSASignatureFormat.Rfc3279DerSequence);
+        var sig = key.SignData(json, HashAlgorithmName.SHA256,
+            DSASignatureFormat.Rfc3279DerSequence);
         return new SignedEnvelope(
             PublicKeyOf(key).KeyId,
             Convert.ToBase64String(json),
@@ -110,7 +111,7 @@ public static class Signing
     public static Manifest Verify(SignedEnvelope envelope, IEnumerable<TrustedKey> trusted)
     {
         var trustedKey = trusted.FirstOrDefault(k => k.KeyId == envelope.KeyId)
-            ?? throw new System.Security.Cryptography.CryptographicException(
+            ?? throw new CryptographicException(
                 $"Manifest signed by untrusted key {envelope.KeyId}.");
         byte[] payload, sig, spki;
         try
@@ -121,16 +122,16 @@ public static class Signing
         }
         catch (FormatException)
         {
-            throw new System.Security.Cryptography.CryptographicException("Malformed signed envelope.");
+            throw new CryptographicException("Malformed signed envelope.");
         }
         if (KeyIdOf(spki) != trustedKey.KeyId)
-            throw new System.Security.Cryptography.CryptographicException(
+            throw new CryptographicException(
                 "Trusted key id does not match its public key.");
-        using var ecdsa = System.Security.Cryptography.ECDsa.Create();
+        using var ecdsa = ECDsa.Create();
         ecdsa.ImportSubjectPublicKeyInfo(spki, out _);
-        if (!ecdsa.VerifyData(payload, sig, System.Security.Cryptography.HashAlgorithmName.SHA256,
-                System.Security.Cryptography.DSASignatureFormat.Rfc3279DerSequence))
-            throw new System.Security.Cryptography.CryptographicException("Manifest signature is invalid.");
+        if (!ecdsa.VerifyData(payload, sig, HashAlgorithmName.SHA256,
+                DSASignatureFormat.Rfc3279DerSequence))
+            throw new CryptographicException("Manifest signature is invalid.");
         var manifest = HarborJson.Deserialize<Manifest>(payload);
         ManifestValidation.Validate(manifest);
         return manifest;
