@@ -121,12 +121,12 @@ public sealed class Installer
             toDownload.Add(c);
         }
 
-        long downloadBytes = toMaterialize.Sum(f => f.Size);
+        long assembleTotal = toMaterialize.Sum(f => f.Size);
         long downloadTotal = toDownload.Sum(c => c.Size);
         DriveInfo drive = new(Path.GetPathRoot(Path.GetFullPath(installDir))!);
-        if (drive.AvailableFreeSpace < downloadBytes + downloadTotal + SpaceMargin)
+        if (drive.AvailableFreeSpace < assembleTotal + downloadTotal + SpaceMargin)
             throw new IOException(
-                $"디스크 공간이 부족합니다. 필요: {(downloadBytes + downloadTotal + SpaceMargin) / (1024 * 1024)} MiB, " +
+                $"디스크 공간이 부족합니다. 필요: {(assembleTotal + downloadTotal + SpaceMargin) / (1024 * 1024)} MiB, " +
                 $"남음: {drive.AvailableFreeSpace / (1024 * 1024)} MiB");
 
         await DownloadAsync(dlDir, toDownload, downloadTotal, progress, ct);
@@ -152,7 +152,7 @@ public sealed class Installer
                     hasher.AppendData(data);
                     await output.WriteAsync(data, ct);
                     assembled += c.Size;
-                    progress?.Report(new InstallProgress(InstallPhase.Assembling, assembled, downloadBytes, 0));
+                    progress?.Report(new InstallProgress(InstallPhase.Assembling, assembled, assembleTotal, 0));
                 }
             }
             if (Convert.ToHexStringLower(hasher.GetHashAndReset()) != f.Sha256)
