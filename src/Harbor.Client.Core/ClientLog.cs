@@ -1,5 +1,3 @@
-using System.Threading;
-
 namespace Harbor.Client.Core;
 
 public static class ClientLog

@@ -1,4 +1,3 @@
-using System.Threading;
 using Harbor.Core;
 
 namespace Harbor.Client.Core;
@@ -26,7 +25,7 @@ public sealed class ClientSettings
     public bool AutoUpdate { get; set; } = true;
     public int MaxDownloads { get; set; } = 6;
 
-    // 오프라인 플텟 정산: 전송 실패했던 몫을 다음 시작 때 보낸다.
+    // 오프라인 플레이 시간 정산: 전송 실패했던 몫을 다음 시작 때 보낸다.
     public Dictionary<string, long> PendingPlaytime { get; set; } = new();
 
     public bool IsConfigured => ServerUrl != null && TrustedKeys.Count > 0;

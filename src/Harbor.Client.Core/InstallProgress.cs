@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using Harbor.Core;
-
 namespace Harbor.Client.Core;
 
 public sealed record InstallProgress(InstallPhase Phase, long Done, long Total, double BytesPerSecond = 0);

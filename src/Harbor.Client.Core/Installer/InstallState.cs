@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Security.Cryptography;
 using Harbor.Core;
 
 namespace Harbor.Client.Core;

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace Harbor.Core;
 
 /// <summary>Lightweight summary of a build returned to callers.</summary>
